@@ -43,6 +43,15 @@ namespace ValmeBex {
       LastInstalledUsbPort=null;
     }
     private readonly record struct UsbQueue(string Name,string Port);
+    private static string? localDriverVersion;
+    /// <summary>
+    /// The file version of the bundled POS80Setup.exe, read once; "" when it can't be read.
+    /// </summary>
+    internal static string LocalDriverVersion() {
+      if(localDriverVersion is not null)return localDriverVersion;
+      try{localDriverVersion=FileVersionInfo.GetVersionInfo(BundledResources.ExtractUnique("POS80Setup.exe","POS80Setup.exe")).FileVersion??"";}catch{localDriverVersion="";}
+      return localDriverVersion;
+    }
     internal static async Task<int> RunBundledInstallerAsync(string connectionMode="USB",string? printerIp=null,Action<string>? log=null,bool waitForDetachedNetworkWizard=false) {
       // "WiFi" and "LAN" both use the wizard's Cable Network path.
       bool networkMode=connectionMode.Equals("WiFi",StringComparison.OrdinalIgnoreCase)||connectionMode.Equals("LAN",StringComparison.OrdinalIgnoreCase);

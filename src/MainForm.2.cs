@@ -353,7 +353,7 @@ if ($target) {{
         routeInfo=new Label{AutoSize=false,Width=716,Height=54,Text="Wi-Fi setup automatically detects whether this PC is connected by Wi-Fi or LAN/Ethernet.",ForeColor=Muted,Font=new Font("Segoe UI",10.2f),Margin=new Padding(0,0,0,10)};
         page.Controls.Add(routeInfo);
         var actions=new FlowLayoutPanel{Width=760,Height=58,FlowDirection=FlowDirection.LeftToRight,WrapContents=false,Margin=new Padding(0,6,0,0)};
-        var back=LightButton("← Back",140); back.Click+=(_,_)=>ShowAddPrinterChooser();
+        var back=LightButton("← Back",140); back.Click+=async(_,_)=>await ShowInstalledPrintersAtStartupAsync();
         var next=OrangeButton("Next  →",180); next.Margin=new Padding(390,0,0,0); next.Click+=(_,_)=>ShowNextForConnection();
         actions.Controls.Add(back); actions.Controls.Add(next); page.Controls.Add(actions); content.Controls.Add(page);
         Button ConnectionCard(string title,string caption,string icon,SetupMode mode,bool recommended)

@@ -186,7 +186,7 @@ internal sealed partial class MainForm : Form
                 // USB setup ends here; the network steps below are only for Wi-Fi and LAN.
                 return;
             }
-            if (selectedMode == SetupMode.Wifi) await ConfigureWifiAsync();
+            if (selectedMode is SetupMode.Wifi or SetupMode.UsbWifi) await ConfigureWifiAsync();
             else { await DiscoverLanAsync(); return; }
         }
         catch (Exception ex)
@@ -371,7 +371,7 @@ internal sealed partial class MainForm : Form
             // name is only a hint.
             var discovered = new List<(string Ip, string Name, string Mac)>();
             int cancel = 0;
-            PrinterSdk.NetPrinterCallback callback = (_, mac, foundIp, name, __) =>
+            PrinterSdk.NetPrinterCallback callback = (_, mac, foundIp, name, _) =>
             {
                 if (!IPAddress.TryParse(foundIp, out _)) return;
                 lock (discovered)

@@ -167,9 +167,9 @@ internal sealed partial class MainForm : Form
         await CheckExistingPrinterOnStartupAsync();
     }
 
-    private sealed record LanPrinterInfo(string Ip, string Name, string Mac, string QueueName)
+    private sealed record LanPrinterInfo(string Ip, string Name, string Mac, string? InstalledQueue)
     {
-        public bool IsInstalled => !string.IsNullOrWhiteSpace(QueueName);
+        public bool IsInstalled => !string.IsNullOrWhiteSpace(InstalledQueue);
     }
 
     private sealed class ByteArrayComparer : IComparer<byte[]>
@@ -190,5 +190,5 @@ internal sealed partial class MainForm : Form
         }
     }
 
-    private sealed record WifiSetupState(bool Ready, string Role, string Ip);
+    private sealed record WifiSetupState(bool Ready, string Role, string Ip = "");
 }

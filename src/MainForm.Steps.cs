@@ -11,23 +11,29 @@ using System.Windows.Forms;
 partial class MainForm
 {
  /// <summary>
- /// The first four modes each build their own page and return. The generic form below is built only
- /// for any other mode value.
+ /// The four network and USB modes each build their own page and return.
  /// </summary>
- private async void ShowSetupPage()
+ private void ShowSetupPage()
  {
   if(selectedMode==SetupMode.Usb){ShowUsbConnectionPage();return;}
   if(selectedMode==SetupMode.Wifi){ShowWifiPrinterSearchPage();return;}
   if(selectedMode==SetupMode.UsbWifi){ShowUsbToWifiPage();return;}
   if(selectedMode==SetupMode.Lan){ShowLanDiscoveryPage();return;}
+ }
+ /// <summary>
+ /// USB to Wi-Fi: the Wi-Fi name and password go to the USB printer, which then joins the router
+ /// and is installed as a network printer.
+ /// </summary>
+ private async void ShowUsbToWifiPage()
+ {
   var p=Page();
-  string title=selectedMode==SetupMode.Usb?"USB Printer Setup":selectedMode==SetupMode.Wifi?"Wi-Fi Printer Setup":"LAN Printer Setup";
-  string instruction=selectedMode==SetupMode.Usb?"Connect the printer to this computer using the USB cable, switch it ON, then click Install Printer.":selectedMode==SetupMode.Wifi?"Connect the printer to this computer using USB temporarily. We will configure Wi-Fi and install the network printer automatically.":"Connect the printer to your router/network using a LAN cable and switch it ON. We will find it automatically.";
+  string title=selectedMode==SetupMode.Usb?"USB Printer Setup":selectedMode is SetupMode.Wifi or SetupMode.UsbWifi?"Wi-Fi Printer Setup":"LAN Printer Setup";
+  string instruction=selectedMode==SetupMode.Usb?"Connect the printer to this computer using the USB cable, switch it ON, then click Install Printer.":selectedMode is SetupMode.Wifi or SetupMode.UsbWifi?"Connect the printer to this computer using USB temporarily. We will configure Wi-Fi and install the network printer automatically.":"Connect the printer to your router/network using a LAN cable and switch it ON. We will find it automatically.";
   p.Controls.Add(Title(title,25));p.Controls.Add(Sub(instruction));
   var form=new TableLayoutPanel{Width=720,AutoSize=true,ColumnCount=2,Margin=new Padding(0,8,0,10)};form.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute,190));form.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute,480));
   int r=0;
   if(selectedMode!=SetupMode.Lan)AddField(form,ref r,"Detected USB Printer",usb);
-  if(selectedMode==SetupMode.Wifi)
+  if(selectedMode is SetupMode.Wifi or SetupMode.UsbWifi)
   {
    AddField(form,ref r,"Wi-Fi Name",ssid);AddField(form,ref r,"Wi-Fi Password",password);
    var showPass=new CheckBox{Text="Show password",AutoSize=true};showPass.CheckedChanged+=(_,_)=>password.UseSystemPasswordChar=!showPass.Checked;AddField(form,ref r,"",showPass);
@@ -39,7 +45,7 @@ partial class MainForm
   p.Controls.Add(form);
   var actions=new FlowLayoutPanel{AutoSize=true,FlowDirection=FlowDirection.LeftToRight,Margin=new Padding(0,14,0,10)};
   var back=LightButton("← Back",140);back.Click+=(_,_)=>ShowConnectionChoice();actions.Controls.Add(back);
-  primaryAction=OrangeButton(selectedMode==SetupMode.Usb?"Install Printer":selectedMode==SetupMode.Wifi?"Set Up Wi-Fi & Install":"Find & Install Printer",250);primaryAction.Click+=async(_,_)=>await StartAsync();actions.Controls.Add(primaryAction);
+  primaryAction=OrangeButton(selectedMode==SetupMode.Usb?"Install Printer":selectedMode is SetupMode.Wifi or SetupMode.UsbWifi?"Set Up Wi-Fi & Install":"Find & Install Printer",250);primaryAction.Click+=async(_,_)=>await StartAsync();actions.Controls.Add(primaryAction);
   p.Controls.Add(actions);
   var detectStatus=new Label{Text="Checking printer and network...",AutoSize=true,ForeColor=Muted,Margin=new Padding(0,12,0,0)};
   p.Controls.Add(detectStatus);
@@ -182,10 +188,10 @@ partial class MainForm
   }
  }
  /// <summary>
- /// Broadcast discovery through the printer SDK. The results come back sorted by numeric address,
- /// each tagged with its installed queue if one exists.
+ /// Broadcast discovery through the printer SDK, or discovery sent to the given addresses. The
+ /// results come back sorted by numeric address, each tagged with its installed queue if one exists.
  /// </summary>
- private async Task<List<LanPrinterInfo>> FindLanPrintersAsync()
+ private async Task<List<LanPrinterInfo>> FindLanPrintersAsync(IEnumerable<string>? addresses=null)
  {
   var found=new List<(string Ip,string Name,string Mac)>();
   int cancel=0;
@@ -200,7 +206,7 @@ partial class MainForm
   });
   // Blocks for the SDK's timeout argument of 5000, so it runs off the UI thread. The callback can
   // fire from another thread, which is why the list is locked.
-  await Task.Run(()=>PrinterSdk.CP_Port_EnumNetPrinter(5000,ref cancel,callback,UIntPtr.Zero));
+  await Task.Run(()=>addresses is null?PrinterSdk.CP_Port_EnumNetPrinter(5000,ref cancel,callback,UIntPtr.Zero):PrinterSdk.CP_Port_EnumNetPrinterAt(5000,ref cancel,string.Join(",",addresses),callback,UIntPtr.Zero));
   var result=new List<LanPrinterInfo>();
   foreach(var p in found.OrderBy(x=>IPAddress.Parse(x.Ip).GetAddressBytes(),ByteArrayComparer.Instance))
   {
@@ -373,5 +379,146 @@ partial class MainForm
    catch(Exception ex){status.Text=ex.Message;status.ForeColor=Color.FromArgb(190,65,55);}
    finally{if(!find.IsDisposed)find.Enabled=true;}
   };
+ }
+
+ void AddField(TableLayoutPanel form,ref int row,string label,Control field){form.RowCount=row+1;form.Controls.Add(new Label{Text=label,AutoSize=true,ForeColor=Dark,Margin=new Padding(0,9,8,0)},0,row);form.Controls.Add(field,1,row);row++;}
+
+ /// <summary>
+ /// The USB page watches the SDK's USB list every second and says when the printer is plugged in or
+ /// pulled out; Install Printer runs the USB setup.
+ /// </summary>
+ private void ShowUsbConnectionPage()
+ {
+  var p=Page();p.Controls.Add(Title("Connect your PSF-307 printer via USB",25));p.Controls.Add(Sub("Connect the printer to this computer using the USB cable and switch it ON. We will detect it automatically."));
+  var box=new Panel{Width=720,Height=105,BackColor=Color.FromArgb(248,249,251),Margin=new Padding(0,12,0,12)};
+  var icon=new Label{Text="💻  ·  🖨",Font=new Font("Segoe UI Emoji",25),AutoSize=true,Location=new Point(24,18)};
+  var text=new Label{Text="USB Auto Setup\nWaiting for the printer on USB…",Font=new Font("Segoe UI",11),AutoSize=true,ForeColor=Dark,Location=new Point(145,24)};
+  box.Controls.Add(icon);box.Controls.Add(text);p.Controls.Add(box);
+  var status=new Label{Text="Looking for the printer on USB…",AutoSize=true,ForeColor=Muted,Margin=new Padding(0,8,0,8)};p.Controls.Add(status);
+  var actions=new FlowLayoutPanel{AutoSize=true,FlowDirection=FlowDirection.LeftToRight,Margin=new Padding(0,8,0,0)};
+  var back=LightButton("← Back",140);back.Click+=(_,_)=>ShowConnectionChoice();actions.Controls.Add(back);
+  primaryAction=OrangeButton("Install Printer",220);primaryAction.Click+=async(_,_)=>await StartAsync();actions.Controls.Add(primaryAction);
+  p.Controls.Add(actions);content.Controls.Add(p);
+  string[] frames=["💻  ·  🖨","💻  ·· 🖨","💻 ··· 🖨","💻  ➜  🖨"];
+  usbAnimationStep=0;usbAnimationTimer=new System.Windows.Forms.Timer{Interval=450};
+  usbAnimationTimer.Tick+=(_,_)=>{usbAnimationStep=(usbAnimationStep+1)%frames.Length;icon.Text=frames[usbAnimationStep];};
+  usbAnimationTimer.Start();
+  bool? present=null;
+  usbWatchTimer=new System.Windows.Forms.Timer{Interval=1000};
+  usbWatchTimer.Tick+=(_,_)=>Watch();
+  usbWatchTimer.Start();Watch();
+
+  void Watch()
+  {
+   List<string> found;
+   try{found=PrinterSdk.EnumerateUsb();}catch(Exception ex){Log("USB check failed: "+ex.Message);found=[];}
+   var selected=usb.Text;usb.Items.Clear();foreach(var item in found)usb.Items.Add(item);
+   if(found.Count>0)usb.SelectedIndex=Math.Max(0,found.IndexOf(selected));
+   // Only a change is reported, so the page tells once when the cable goes in or comes out.
+   if(present==found.Count>0)return;
+   var unplugged=present==true;present=found.Count>0;
+   if(found.Count>0){text.Text="USB Auto Setup\nPrinter found on USB: "+usb.Text;status.Text="✓ Printer detected. Click Install Printer.";status.ForeColor=Color.FromArgb(35,145,75);Log("USB printer found: "+usb.Text);}
+   else{text.Text="USB Auto Setup\nWaiting for the printer on USB…";status.Text=unplugged?"The printer was unplugged. Connect the USB cable again.":"Printer not detected. Check the USB cable and power.";status.ForeColor=Color.FromArgb(190,65,55);if(unplugged)Log("USB printer unplugged.");}
+  }
+ }
+
+ /// <summary>
+ /// After the PC joined the printer's setup network: the router's Wi-Fi name and password go to the
+ /// printer, the PC rejoins the router and the printer is found there by its identity and installed.
+ /// </summary>
+ private void ShowWifiRouterPage()
+ {
+  var page=Page();page.Padding=new Padding(70,34,70,24);
+  page.Controls.Add(Title("Connect the printer to your Wi-Fi",26));
+  page.Controls.Add(Sub("Choose the Wi-Fi of your Internet router and enter its password. The printer will join it and this computer will reconnect to it."));
+  var form=new TableLayoutPanel{Width=700,AutoSize=true,ColumnCount=2,Margin=new Padding(0,8,0,10)};form.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute,190));form.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute,480));
+  var router=new ComboBox{Width=440,DropDownStyle=ComboBoxStyle.DropDown};foreach(var name in wifiCachedRouterSsids)router.Items.Add(name);router.Text=wifiOriginalSsid??wifiCachedRouterSsids.FirstOrDefault()??"";
+  var key=new TextBox{Width=440,UseSystemPasswordChar=true,Text=wifiSavedRouterPassword??""};
+  var showKey=new CheckBox{Text="Show password",AutoSize=true};showKey.CheckedChanged+=(_,_)=>key.UseSystemPasswordChar=!showKey.Checked;
+  int r=0;AddField(form,ref r,"Wi-Fi Name",router);AddField(form,ref r,"Wi-Fi Password",key);AddField(form,ref r,"",showKey);page.Controls.Add(form);
+  var status=new Label{Text="Printer network: "+wifiPrinterApSsid,AutoSize=false,Width=700,Height=40,TextAlign=ContentAlignment.MiddleLeft,ForeColor=Muted,Font=new Font("Segoe UI",11),Margin=new Padding(0,0,0,10)};
+  page.Controls.Add(status);
+  var actions=new FlowLayoutPanel{Width=700,Height=60,FlowDirection=FlowDirection.LeftToRight,WrapContents=false};
+  var back=LightButton("← Back",140);back.Click+=(_,_)=>ShowWifiPrinterSearchPage();actions.Controls.Add(back);
+  var connect=OrangeButton("Connect Printer",230);connect.Margin=new Padding(325,0,0,0);actions.Controls.Add(connect);
+  page.Controls.Add(actions);content.Controls.Add(page);
+
+  connect.Click+=async(_,_)=>
+  {
+   var routerSsid=router.Text.Trim();
+   if(routerSsid.Length==0||key.Text.Length==0){status.Text="Enter your router's Wi-Fi name and password.";status.ForeColor=Color.FromArgb(190,65,55);return;}
+   connect.Enabled=false;back.Enabled=false;status.ForeColor=Muted;
+   try
+   {
+    status.Text="Finding the printer on "+wifiPrinterApSsid+"…";
+    var printer=(await FindLanPrintersAsync()).FirstOrDefault()??throw new InvalidOperationException("The printer did not answer on its setup network "+wifiPrinterApSsid+". Keep it ON and try again.");
+    status.Text="Sending "+routerSsid+" to the printer…";
+    var h=PrinterSdk.CP_Port_OpenTcp(null,printer.Ip,9100,5000,0);
+    if(h==UIntPtr.Zero)throw new InvalidOperationException("Could not connect to the printer at "+printer.Ip+".");
+    try{Send(h,PrinterCommands.BuildWifiCredentials(routerSsid,key.Text),"Wi-Fi name and password");Send(h,PrinterCommands.BuildDhcpOnce(true,true),"DHCP setting");}
+    finally{PrinterSdk.CP_Port_Close(h);}
+    Log("Router Wi-Fi "+routerSsid+" sent to the printer.");
+    status.Text="Reconnecting this computer to "+routerSsid+"…";
+    await NetworkHelper.ConnectWifiAsync(routerSsid,key.Text);
+    status.Text="Finding the printer on "+routerSsid+"…";
+    await DiscoverLanAsync();
+   }
+   catch(Exception ex)
+   {
+    Log("Wi-Fi router setup error: "+ex.Message);
+    MessageBox.Show(ex.Message,"Wi-Fi setup could not be completed",MessageBoxButtons.OK,MessageBoxIcon.Error);
+    // The PC goes back to its own router, so it is not left on the printer's setup network.
+    var home=wifiOriginalSsid??routerSsid;
+    if(NetworkHelper.GetCurrentSsid()!=home)try{await NetworkHelper.ConnectWifiAsync(home,home==routerSsid?key.Text:wifiSavedRouterPassword??"");}catch(Exception reconnect){Log("Could not rejoin "+home+": "+reconnect.Message);}
+    if(!status.IsDisposed){status.Text=ex.Message;status.ForeColor=Color.FromArgb(190,65,55);connect.Enabled=true;back.Enabled=true;}
+   }
+  };
+ }
+
+ /// <summary>
+ /// Fast discovery: the PC's neighbour table gives IP and hardware address at once. Entries whose MAC
+ /// carries the printers' vendor prefix are taken, each with its installed queue.
+ /// </summary>
+ private async Task<List<LanPrinterInfo>> FindLocalPrintersByHardwareIdAsync()
+ {
+  var result=new List<LanPrinterInfo>();
+  try
+  {
+   var output=await RunPowerShellEncodedAsync("Get-NetNeighbor -AddressFamily IPv4 -ErrorAction SilentlyContinue | Where-Object { $_.LinkLayerAddress -like '"+PrinterMacPrefix+"-*' -and $_.State -ne 'Unreachable' -and $_.State -ne 'Incomplete' } | ForEach-Object { [Console]::Out.WriteLine($_.IPAddress+'|'+$_.LinkLayerAddress) }");
+   foreach(var line in output.Split(new[]{'\r','\n'},StringSplitOptions.RemoveEmptyEntries))
+   {
+    var parts=line.Split('|');
+    if(parts.Length<2||!IPAddress.TryParse(parts[0].Trim(),out _)||result.Any(x=>x.Ip==parts[0].Trim()))continue;
+    var ip=parts[0].Trim();var mac=parts[1].Trim().Replace('-',':');
+    var installedQueue=GetInstalledNetworkQueueForIp(ip);
+    result.Add(new LanPrinterInfo(ip,"",mac,installedQueue));
+    Log($"Fast discovery: {mac} {ip} {(installedQueue==null?"Pending":"Installed as "+installedQueue)}");
+   }
+  }
+  catch(Exception ex){Log("Fast discovery unavailable: "+ex.Message);}
+  return result;
+ }
+ const string PrinterMacPrefix="DC-0D-30";
+
+ ToolSettings CurrentSettings=ToolSettings.Load();
+ /// <summary>
+ /// Reads the FENBEREL tool's saved printers again (always when reload is set) before the cards read them.
+ /// </summary>
+ private async Task EnsurePrinterSdkSettingsAsync(bool reload)
+ {
+  if(reload||CurrentSettings.Printers.Count==0)CurrentSettings=await Task.Run(ToolSettings.Load);
+ }
+
+ /// <summary>
+ /// The FENBEREL tool's window at the given screen point, listing its saved printers.
+ /// </summary>
+ private void OpenKp307ToolAt(Point location)
+ {
+  var tool=new Form{Text="FENBEREL Tool",Width=520,Height=360,StartPosition=FormStartPosition.Manual,Location=location,FormBorderStyle=FormBorderStyle.FixedDialog,MaximizeBox=false,MinimizeBox=false,Font=new Font("Segoe UI",10)};
+  var list=new ListView{Dock=DockStyle.Fill,View=View.Details,FullRowSelect=true,GridLines=true};
+  list.Columns.Add("IP",160);list.Columns.Add("Comment",320);
+  foreach(var saved in CurrentSettings.Printers)list.Items.Add(new ListViewItem(new[]{saved.Ip,saved.Comment}));
+  var close=LightButton("Close",110);close.Dock=DockStyle.Bottom;close.Click+=(_,_)=>tool.Close();
+  tool.Controls.Add(list);tool.Controls.Add(close);tool.Show(this);
  }
 }

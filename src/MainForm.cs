@@ -9,6 +9,7 @@ Controls.Add(content);Controls.Add(footer);ShowWelcome();Shown+=async(_,_)=>awai
 /// this stream is disposed when the method returns.
 /// </summary>
 Image? LoadLogo(){try{using var s=BundledResources.Open("logo.png");if(s is null)return null;using var img=Image.FromStream(s);return new Bitmap(img);}catch{return null;}}
+Image? LoadCardIcon(string name){try{using var s=BundledResources.Open(name+".png");if(s is null)return null;using var img=Image.FromStream(s);return new Bitmap(img);}catch{return null;}}
 Label Title(string text,float size=25)=>new(){Text=text,AutoSize=true,Font=new Font("Segoe UI Semibold",size),ForeColor=Dark,Margin=new Padding(0,8,0,4)};
 Label Sub(string text)=>new(){Text=text,AutoSize=true,MaximumSize=new Size(720,0),Font=new Font("Segoe UI",11F),ForeColor=Muted,Margin=new Padding(0,4,0,16)};
 Button OrangeButton(string text,int width=220)=>new(){Text=text,Width=width,Height=46,BackColor=Accent,ForeColor=Color.White,FlatStyle=FlatStyle.Flat,Cursor=Cursors.Hand,Font=new Font("Segoe UI Semibold",11F),FlatAppearance={BorderSize=0}};
@@ -17,6 +18,7 @@ Button LightButton(string text,int width=140)=>new(){Text=text,Width=width,Heigh
 /// Every page change stops the USB watch timer first, so a watcher from an earlier page cannot act
 /// on the new one.
 /// </summary>
+void StopUsbWatch(){usbWatchTimer?.Stop();usbWatchTimer?.Dispose();usbWatchTimer=null;usbAnimationTimer?.Stop();usbAnimationTimer?.Dispose();usbAnimationTimer=null;}
 FlowLayoutPanel Page(){StopUsbWatch();content.Controls.Clear();var p=new FlowLayoutPanel{Dock=DockStyle.Fill,FlowDirection=FlowDirection.TopDown,WrapContents=false,AutoScroll=true,Padding=new Padding(62,38,62,30),BackColor=Color.White};return p;}
 void ShowWelcome(){var page=Page();page.Controls.Add(new PictureBox{Width=150,Height=150,SizeMode=PictureBoxSizeMode.Zoom,Image=LoadLogo(),Margin=new Padding(0,15,0,15)});page.Controls.Add(Title("Welcome to KP307 Easy Setup",28));page.Controls.Add(Sub("Set up your printer in a few simple steps. We will guide you through the complete installation."));var start=OrangeButton("Start Setup  →",210);start.Click+=(_,_)=>ShowConnectionChoice();page.Controls.Add(start);page.Controls.Add(new Label{Text="Keep your printer switched ON before you begin.",AutoSize=true,ForeColor=Muted,Margin=new Padding(0,22,0,0)});content.Controls.Add(page);}
 
