@@ -257,7 +257,7 @@ function Get-CimInstance {
         'Win32_Printer' {
             $default = Get-DefaultQueue
             foreach ($p in Get-Printer) {
-                [pscustomobject]@{ PSTypeName = 'Microsoft.Management.Infrastructure.CimInstance#root/cimv2/Win32_Printer'
+                [pscustomobject]@{
                     CreationClassName = 'Win32_Printer'; Name = $p.Name; DriverName = $p.DriverName; PortName = $p.PortName
                     Default = (ConvertTo-CupsName $p.Name) -eq $default }
             }
@@ -266,7 +266,7 @@ function Get-CimInstance {
             foreach ($l in Get-Content -LiteralPath (Join-Path $env:KP307_STATE 'bt/comports.tsv') -ErrorAction Ignore) {
                 $f = $l -split "`t"
                 if ($f.Count -ge 3) {
-                    [pscustomobject]@{ PSTypeName = 'Microsoft.Management.Infrastructure.CimInstance#root/cimv2/Win32_SerialPort'
+                    [pscustomobject]@{
                         CreationClassName = 'Win32_SerialPort'; DeviceID = $f[0]; PNPDeviceID = $f[1]; Name = $f[2]; Caption = $f[2] }
                 }
             }
