@@ -1,5 +1,5 @@
 # World plugin for the KP307 printer stand-in (stubs/printer/printer.py, run in kp307-lan on its own
-# interface), its USB cable ($STATE/usb/KP307-USB001) and the switches `printer on|off|reset`, `usb in|out`.
+# interface), its USB cable ($STATE/usb/KP307-USB001) and the switches `printer on|off`, `usb in|out`.
 PRINTER_MAC=DC:0D:30:A1:B2:C3
 
 printer_dev() { # the printer's own interface in kp307-lan (stubs/world makes it), found by its MAC
@@ -35,8 +35,7 @@ world_cmd_printer() {
     case "$1" in
         on) rm -f "$STATE/printer/off"; world_start_printer ;;
         off) touch "$STATE/printer/off"; world_stop_printer; world_start_printer ;;
-        reset) world_stop_printer; rm -f "$STATE/printer/state.json"; world_start_printer ;; # factory settings
-        *) echo "usage: stubs/world printer on|off|reset" >&2; return 2 ;;
+        *) echo "usage: stubs/world printer on|off" >&2; return 2 ;;
     esac
 }
 
