@@ -22,3 +22,16 @@ world_cmd_pc() {
         return 2 ;;
     esac
 }
+
+# internet off|on: the host the Internet check pings (KP307_INTERNET_HOST, the router) stops or starts
+# answering: the router's address leaves or rejoins its bridge. Bringing the world up (reset, run, start,
+# test) puts it back as well.
+world_cmd_internet() {
+    case "$1" in
+    off) in_lan ip addr del 192.168.77.1/24 dev br0 2>/dev/null || true ;;
+    on) in_lan ip addr replace 192.168.77.1/24 dev br0 ;;
+    *)
+        echo "usage: stubs/world internet on|off" >&2
+        return 2 ;;
+    esac
+}
