@@ -9,7 +9,8 @@ printer_dev() { # the printer's own interface in kp307-lan (stubs/world makes it
 
 world_start_printer() {
     local dir="$STATE/printer" dev
-    [ -d "$dir" ] || { mkdir -p "$STATE/usb"; touch "$STATE/usb/KP307-USB001"; } # first start: the cable is in
+    # First start: the cable is in, and the PC has not met the printer yet (no neighbour entry).
+    [ -d "$dir" ] || { mkdir -p "$STATE/usb"; touch "$STATE/usb/KP307-USB001"; in_pc ip neigh flush all; }
     mkdir -p "$dir" "$WORLD/logs"
     dev=$(printer_dev) || return
     if [ -e "$dir/off" ]; then in_lan ip link set "$dev" down; return 0; fi
