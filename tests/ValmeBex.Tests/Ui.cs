@@ -44,6 +44,7 @@ internal sealed class Ui : IDisposable
                 Application.SetCompatibleTextRenderingDefault(false);
                 Application.ThreadException += onError;
                 UseThisThreadForAwaits();
+                ForgetPrinters();
                 main = create();
                 main.Shown += (_, _) => { watch.Start(); shown.Set(); };
                 Application.Run(main);
@@ -143,6 +144,15 @@ internal sealed class Ui : IDisposable
         marshal.CreateControl();
         typeof(WindowsFormsSynchronizationContext).GetField("invoke_control", BindingFlags.NonPublic | BindingFlags.Static)?.SetValue(null, marshal);
     }
+
+    /// <summary>
+    /// Mono's System.Drawing keeps the printer list it first loads for the whole process and reloads it only
+    /// while empty, so a queue made after an earlier test's print would be "not valid". Each test is a new
+    /// start of the program: the list is emptied and loaded afresh when the program next asks for it.
+    /// </summary>
+    static void ForgetPrinters() =>
+        (typeof(System.Drawing.Printing.PrinterSettings).Assembly.GetType("System.Drawing.Printing.PrintingServicesUnix")
+            ?.GetField("installed_printers", BindingFlags.NonPublic | BindingFlags.Static)?.GetValue(null) as System.Collections.Hashtable)?.Clear();
 
     void CloseTopmost()
     {
