@@ -412,8 +412,8 @@ partial class MainForm
   {
    List<string> found;
    try{found=PrinterSdk.EnumerateUsb();}catch(Exception ex){Log("USB check failed: "+ex.Message);found=[];}
-   var selected=usb.Text;usb.Items.Clear();foreach(var item in found)usb.Items.Add(item);
-   if(found.Count>0)usb.SelectedIndex=Math.Max(0,found.IndexOf(selected));
+   usb.Items.Clear();foreach(var item in found)usb.Items.Add(item);
+   if(found.Count>0)usb.SelectedIndex=0;
    // Only a change is reported, so the page tells once when the cable goes in or comes out.
    if(present==found.Count>0)return;
    var unplugged=present==true;present=found.Count>0;

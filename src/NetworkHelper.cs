@@ -1,14 +1,9 @@
-using System;
-using System.Collections.Generic;
 using System.Diagnostics;
-using System.IO;
-using System.Linq;
 using System.Net;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Security;
 using System.Text.RegularExpressions;
-using System.Threading.Tasks;
 
 namespace ValmeBex;
 

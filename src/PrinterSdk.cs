@@ -13,21 +13,12 @@ internal static class PrinterSdk
     internal delegate void NetPrinterCallback(string localIp, string mac, string ip, string name, UIntPtr privateData);
 
     /// <summary>Broadcasts the discovery probe and calls back for each printer that answers within the timeout.</summary>
-    internal static int CP_Port_EnumNetPrinter(uint timeoutMs, ref int cancel, NetPrinterCallback callback, UIntPtr privateData)
-    {
-        int result = EnumNetPrinter(timeoutMs, ref cancel, callback, privateData);
-        // The native side calls the delegate until it returns, so it must not be collected before.
-        GC.KeepAlive(callback);
-        return result;
-    }
+    [DllImport(Library, CallingConvention = CallingConvention.Cdecl)]
+    internal static extern int CP_Port_EnumNetPrinter(uint timeoutMs, ref int cancel, NetPrinterCallback callback, UIntPtr privateData);
 
     /// <summary>As CP_Port_EnumNetPrinter, but the probe goes to the given comma-separated addresses.</summary>
-    internal static int CP_Port_EnumNetPrinterAt(uint timeoutMs, ref int cancel, string addresses, NetPrinterCallback callback, UIntPtr privateData)
-    {
-        int result = EnumNetPrinterAt(timeoutMs, ref cancel, addresses, callback, privateData);
-        GC.KeepAlive(callback);
-        return result;
-    }
+    [DllImport(Library, CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Ansi)]
+    internal static extern int CP_Port_EnumNetPrinterAt(uint timeoutMs, ref int cancel, string addresses, NetPrinterCallback callback, UIntPtr privateData);
 
     [DllImport(Library, CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Ansi)]
     internal static extern UIntPtr CP_Port_OpenUsb(string name, int autoReplyMode);
@@ -52,12 +43,6 @@ internal static class PrinterSdk
             .Split(new[] { '\0' }, StringSplitOptions.RemoveEmptyEntries)
             .ToList();
     }
-
-    [DllImport(Library, EntryPoint = "CP_Port_EnumNetPrinter", CallingConvention = CallingConvention.Cdecl)]
-    private static extern int EnumNetPrinter(uint timeoutMs, ref int cancel, NetPrinterCallback callback, UIntPtr privateData);
-
-    [DllImport(Library, EntryPoint = "CP_Port_EnumNetPrinterAt", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Ansi)]
-    private static extern int EnumNetPrinterAt(uint timeoutMs, ref int cancel, string addresses, NetPrinterCallback callback, UIntPtr privateData);
 
     // Fills the buffer with the names, NUL-separated and double-NUL terminated; returns the bytes needed.
     [DllImport(Library, CallingConvention = CallingConvention.Cdecl)]
