@@ -1,4 +1,4 @@
-# Windows' top-level window list (user32.dll's EnumWindows, see user32.c) for the program only: builds
+# Windows' windows between processes (user32.dll, see user32.c) for the program only: builds
 # .world/lib/user32/libuser32.so, out of LD_LIBRARY_PATH so no other assembly's user32 finds it, and maps
 # the program's user32.dll to it by a per-assembly dllmap in the world's Mono config (MONO_CFG_DIR).
 # Sourced by stubs/world.

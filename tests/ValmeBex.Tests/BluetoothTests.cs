@@ -33,7 +33,7 @@ public class BluetoothTests
         ui.WaitFor("KP-307 is ready!", 120);
         ui.WaitFor("✓ Test receipt printed successfully");
 
-        // The port Windows made for the printer's serial port service (the installer's own queue is on COM1:).
+        // The port Windows made for the printer's serial port service, where the installer's wizard put its queue.
         var port = File.ReadAllText(Path.Combine(State, "bt/comports.tsv")).Split('\t')[0];
         Assert.Equal("COM3", port);
         Assert.Equal("KP-307@COM3:", Queues().Trim());

@@ -1,12 +1,13 @@
 using System.IO;
 using System.Net;
+using System.Reflection;
 using System.Text;
 
 namespace ValmeBex.Tests;
 
 /// <summary>
-/// Jobs 11 (the USB page's detection), 12 (LAN setup), 14 (USB to Wi-Fi), 16 (the success page's
-/// test receipt) and 17 (the FENBEREL tool), each from the program's start in the world.
+/// Jobs 11 (USB setup through the vendor's wizard), 12 (LAN setup, also on a PC without the driver),
+/// 14 (USB to Wi-Fi), 16 (the success page's test receipt) and 17 (the FENBEREL tool), each from the program's start in the world.
 /// </summary>
 [Collection(UiCollection.Name)]
 public class SetupTests
@@ -45,6 +46,20 @@ public class SetupTests
         ui.Answer("Test receipt sent to the printer successfully.", "OK");
         ui.Click("Print Again");
         LogGrows(printed);
+    }
+
+    [Fact]
+    public void LanSetupOnAPcWithoutTheDriverGivesThePrintersIpToTheVendorsWizardWhichInstallsTheDriver()
+    {
+        World("reset");
+        PowerShell("Remove-PrinterDriver -Name 'POS80 Printer Driver'");
+        using var ui = Ui.Start(() => new MainForm());
+        ui.Click("Start Setup  →");
+        ui.Click("LAN / Ethernet");
+        ui.Click("Next  →");
+        ui.WaitFor("PSF-307 is ready!", 60);
+        Assert.Contains("Set POS80 native IP control atomically to 192.168.77.20.", ui.OnUi(() => LogText()));
+        Assert.Equal("PSF-307|IP_192.168.77.20|POS80 Printer Driver", PowerShell("Get-Printer | ForEach-Object { $_.Name + '|' + $_.PortName + '|' + $_.DriverName }"));
     }
 
     [Fact]
@@ -119,7 +134,7 @@ public class SetupTests
     }
 
     [Fact]
-    public void TheUsbPageSeesThePrintersCablePluggedInAndPulledOut()
+    public void UsbSetupSeesTheCablePluggedInAndPulledOutAndInstallsThePrinterThroughTheVendorsWizard()
     {
         World("reset");
         World("usb out");
@@ -133,6 +148,16 @@ public class SetupTests
         ui.WaitFor("✓ Printer detected. Click Install Printer.");
         World("usb out");
         ui.WaitFor("The printer was unplugged. Connect the USB cable again.", 10);
+
+        World("usb in");
+        ui.WaitFor("✓ Printer detected. Click Install Printer.", 10);
+        ui.Click("Install Printer");
+        ui.WaitFor("PSF-307 is ready!", 90);
+        Assert.Equal("PSF-307|USB001", PowerShell("Get-Printer | ForEach-Object { $_.Name + '|' + $_.PortName }"));
+        // The test receipt went down the printer's USB cable.
+        ui.WaitFor("✓ Test receipt printed successfully");
+        LogGrows(0);
+        Assert.StartsWith("%!PS", Encoding.ASCII.GetString(File.ReadAllBytes(UsbFile), 0, 4));
     }
 
     static void World(string args) => Ui.Run(Path.Combine(Environment.GetEnvironmentVariable("KP307_ROOT")!, "stubs/world"), args);
@@ -148,6 +173,10 @@ public class SetupTests
             if (File.Exists(PrinterLog) && new FileInfo(PrinterLog).Length > before) return new FileInfo(PrinterLog).Length;
         throw new Xunit.Sdk.XunitException("Nothing more reached the printer's log.");
     }
+
+    /// <summary>What the program wrote to its log (on the UI thread).</summary>
+    static string LogText() => ((TextBox)typeof(MainForm).GetField("log", BindingFlags.NonPublic | BindingFlags.Instance)!
+        .GetValue(Application.OpenForms.OfType<MainForm>().Single())).Text;
 
     /// <summary>The box beside a visible label of the page, e.g. "Wi-Fi Name" (on the UI thread).</summary>
     static Control Field(string label)

@@ -1,5 +1,5 @@
 # Stands in for Windows' print spooler and the cmdlets the program calls on it: PrintManagement
-# (Get/Add/Set/Rename/Remove-Printer, Get/Add/Remove-PrinterPort, Get/Add-PrinterDriver,
+# (Get/Add/Set/Rename/Remove-Printer, Get/Add/Remove-PrinterPort, Get/Add/Remove-PrinterDriver,
 # Get/Remove-PrintJob), CimCmdlets (Win32_Printer, Win32_SerialPort, SetDefaultPrinter,
 # Remove-CimInstance), Restart-Service Spooler, and NetTCPIP's Get-NetNeighbor.
 # Queues are the world's CUPS queues (CUPS_SERVER); what Windows keeps beside a queue (its driver
@@ -73,8 +73,11 @@ function Find-Port($s, [string]$Name) {
     $p
 }
 
+# A USBnnn port is the cable of the printer plugged in on it ($KP307_STATE/usb/<printer>-USBnnn).
 function Get-PortUri($Port) {
     if ($Port.PrinterHostAddress) { return "socket://$($Port.PrinterHostAddress):$($Port.PortNumber)" }
+    $cable = @(Get-ChildItem -Path (Join-Path $env:KP307_STATE 'usb') -Filter "*-$($Port.Name)" -ErrorAction Ignore)[0]
+    if ($Port.Name -match '^USB[0-9]+$' -and $cable) { return 'port:' + $cable.FullName }
     'port:' + (Join-Path $env:KP307_STATE ('ports/' + $Port.Name.TrimEnd(':')))
 }
 
@@ -220,6 +223,16 @@ function Add-PrinterDriver {
     param([Parameter(Mandatory, Position = 0)][string]$Name)
     $s = Read-State
     if (@($s.Drivers) -notcontains $Name) { $s.Drivers = @(@($s.Drivers) + $Name); Save-State $s }
+}
+
+function Remove-PrinterDriver {
+    [CmdletBinding(SupportsShouldProcess)]
+    param([Parameter(Mandatory, Position = 0)][string]$Name)
+    $s = Read-State
+    if (@($s.Drivers) -notcontains $Name) { return Write-Fail $PSCmdlet "No MSFT_PrinterDriver objects found with property 'Name' equal to '$Name'." }
+    if (Get-Printer | Where-Object DriverName -eq $Name) { return Write-Fail $PSCmdlet 'The specified printer driver is currently in use.' ResourceBusy }
+    $s.Drivers = @($s.Drivers | Where-Object { $_ -ne $Name })
+    Save-State $s
 }
 
 # The queue's jobs from lpq -l (document names as CUPS keeps them, up to 39 characters).
