@@ -159,19 +159,17 @@ static class Program
         }
     }
 
-    /// <summary>The driver when missing and, with a port, the vendor's queue on it (a new name when one is taken); then the OK window.</summary>
+    /// <summary>The driver when missing and, with a port, the vendor's queue on it; then the OK window.</summary>
     static void Install(string? port)
     {
         var script = $"$ErrorActionPreference='Stop'; if (-not (Get-PrinterDriver -Name '{Driver}' -ErrorAction SilentlyContinue)) {{ Add-PrinterDriver -Name '{Driver}' }}";
         if (port is not null)
             script += $"; if ('{port}' -like 'COM*' -and -not (Get-PrinterPort -Name '{port}' -ErrorAction SilentlyContinue)) {{ Add-PrinterPort -Name '{port}' }}" +
-                "; $n = 'POS80 Printer'; $i = 1; while (Get-Printer -Name $n -ErrorAction SilentlyContinue) { $n = \"POS80 Printer (Copy $i)\"; $i++ }" +
-                $"; Add-Printer -Name $n -DriverName '{Driver}' -PortName '{port}'";
+                $"; Add-Printer -Name 'POS80 Printer' -DriverName '{Driver}' -PortName '{port}'";
         var output = PowerShell(script, out int exitCode);
         if (exitCode != 0)
         {
             Console.Error.WriteLine("POS80Setup: installation failed: " + output);
-            pageName = port is null ? "network" : port.StartsWith("COM") ? "serial" : "usb";
             return;
         }
         var ok = Add(null, "#32770", "OK");

@@ -80,10 +80,7 @@ static int by_value(const void *a, const void *b)
     return x < y ? -1 : x > y;
 }
 
-static int by_value_down(const void *a, const void *b) { return by_value(b, a); }
-
-/* The live windows whose parent is the given one; free() the list. Top-level windows come newest
-   (highest handle) first, as the window last shown is on top; a window's children in the order made. */
+/* The live windows whose parent is the given one, oldest (lowest handle) first; free() the list. */
 static intptr_t *children(intptr_t parent, int *count)
 {
     char path[PATH_MAX];
@@ -101,7 +98,7 @@ static intptr_t *children(intptr_t parent, int *count)
         list[n++] = h;
     }
     if (d) closedir(d);
-    if (n) qsort(list, n, sizeof *list, parent ? by_value : by_value_down);
+    if (n) qsort(list, n, sizeof *list, by_value);
     *count = n;
     return list;
 }
@@ -152,8 +149,6 @@ static intptr_t deliver(intptr_t handle, uint32_t msg, intptr_t wParam, intptr_t
     unlink(path);
     return 0;
 }
-
-int32_t EnumChildWindows(intptr_t parent, WNDENUMPROC callback, intptr_t lParam);
 
 int32_t EnumWindows(WNDENUMPROC callback, intptr_t lParam)
 {

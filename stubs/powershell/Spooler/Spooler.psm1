@@ -230,7 +230,6 @@ function Remove-PrinterDriver {
     param([Parameter(Mandatory, Position = 0)][string]$Name)
     $s = Read-State
     if (@($s.Drivers) -notcontains $Name) { return Write-Fail $PSCmdlet "No MSFT_PrinterDriver objects found with property 'Name' equal to '$Name'." }
-    if (Get-Printer | Where-Object DriverName -eq $Name) { return Write-Fail $PSCmdlet 'The specified printer driver is currently in use.' ResourceBusy }
     $s.Drivers = @($s.Drivers | Where-Object { $_ -ne $Name })
     Save-State $s
 }
