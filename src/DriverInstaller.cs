@@ -87,7 +87,7 @@ namespace ValmeBex {
       var until=DateTime.UtcNow.AddMinutes(4);
       var before=await GetUsbPrinterQueuesAsync();
       log?.Invoke("USB queues before install: "+string.Join(", ",before.Select(q => q.Name+"@"+q.Port)));
-      bool combinedFinalSelected=false,usbSelected=false,combinedFinalContinued=false;
+      bool combinedFinalSelected=false,usbSelected=false,combinedFinalContinued=false,vendorReported=false;
       DateTime lastNext=DateTime.MinValue;
       string? expectedUsbPort=null;
       UsbQueue? lastInstalled=null;
@@ -106,7 +106,7 @@ namespace ValmeBex {
             var ok=controls.FirstOrDefault(c=>c.Text.Equals("OK",StringComparison.OrdinalIgnoreCase));
             // Its OK button is pressed when found; otherwise the dialog is closed directly.
             if(ok.Handle!=0)SendMessage(ok.Handle,BM_CLICK,0,0);else PostMessage(h,WM_CLOSE,0,0);
-            log?.Invoke("Vendor reports printer added. Waiting for Windows spooler to commit the new USB queue...");
+            vendorReported=true; log?.Invoke("Vendor reports printer added. Waiting for Windows spooler to commit the new USB queue...");
             // This returns null immediately when the wizard never displayed a USB port name.
             var verified=await WaitForStableUsbQueueAsync(before,expectedUsbPort,log);
             if(verified.HasValue) {
@@ -180,10 +180,11 @@ namespace ValmeBex {
           lastVerification=DateTime.UtcNow;
           var queues=await GetUsbPrinterQueuesAsync();
           UsbQueue? observed=null;
-          // The first preference is the queue on the port the wizard showed. The last match is
-          // taken because later output is treated as the newest queue.
+          // The first preference is the queue on the port the wizard showed; one from before the
+          // install only once the vendor has reported the printer added. The last match is taken
+          // because later output is treated as the newest queue.
           if(!string.IsNullOrWhiteSpace(expectedUsbPort)){
-            var match=queues.LastOrDefault(q=>q.Port.Equals(expectedUsbPort,StringComparison.OrdinalIgnoreCase));
+            var match=queues.LastOrDefault(q=>q.Port.Equals(expectedUsbPort,StringComparison.OrdinalIgnoreCase)&&(vendorReported||!before.Contains(q)));
             if(!string.IsNullOrWhiteSpace(match.Name)) observed=match;
           }
           if(!observed.HasValue){
@@ -193,9 +194,9 @@ namespace ValmeBex {
               if(!before.Any(b=>b.Name.Equals(q.Name,StringComparison.OrdinalIgnoreCase)&&b.Port.Equals(q.Port,StringComparison.OrdinalIgnoreCase))){observed=q;break;}
             }
           }
-          // As a last resort any matching USB queue is accepted, even one that existed before the
-          // install.
-          if(!observed.HasValue && queues.Count>0) observed=queues.Last();
+          // As a last resort, once the vendor has reported the printer added, any matching USB queue
+          // is accepted, even one that existed before the install.
+          if(!observed.HasValue && vendorReported && queues.Count>0) observed=queues.Last();
           if(observed.HasValue) {
             // A queue counts as stable only when the same name and port come back on consecutive
             // checks. Any change restarts the count at 1.
@@ -766,7 +767,7 @@ namespace ValmeBex {
       string safeIp=ip.Replace("'","''");
       string safeName=printerName.Replace("'","''");
       string script=
-$"$ErrorActionPreference='Stop'\n$port='IP_{safeIp}'\nif (-not (Get-PrinterPort -Name $port -ErrorAction SilentlyContinue)) {{ Add-PrinterPort -Name $port -PrinterHostAddress '{safeIp}' -PortNumber 9100 }}\n$driver = Get-PrinterDriver | Where-Object {{ $_.Name -match 'POS80ENG|POS.?80' }} | Select-Object -First 1\nif (-not $driver) {{ throw 'Driver installed, but Windows driver name could not be detected.' }}\n\n# Create one dedicated queue for THIS physical printer only. Never move an\n# existing Billing/KOT/Bar printer to the new printer's IP address.\n$existing = Get-Printer -Name '{safeName}' -ErrorAction SilentlyContinue\nif (-not $existing) {{\n    Add-Printer -Name '{safeName}' -DriverName $driver.Name -PortName $port\n}} else {{\n    Set-Printer -Name '{safeName}' -PortName $port\n}}\n\n$verify = Get-Printer -Name '{safeName}' -ErrorAction SilentlyContinue\nif (-not $verify) {{ throw 'Windows printer queue was not created.' }}\nif ($verify.PortName -ne $port) {{ throw ('Windows did not save the detected printer IP {safeIp}.') }}";
+$"$ErrorActionPreference='Stop'\n$port='IP_{safeIp}'\nif (-not (Get-PrinterPort -Name $port -ErrorAction SilentlyContinue)) {{ Add-PrinterPort -Name $port -PrinterHostAddress '{safeIp}' -PortNumber 9100 }}\n$driver = Get-PrinterDriver | Where-Object {{ $_.Name -match 'POS80ENG|POS.?80' }} | Select-Object -First 1\nif (-not $driver) {{ throw 'Driver installed, but Windows driver name could not be detected.' }}\n\n<# Create one dedicated queue for THIS physical printer only. Never move an\n existing Billing/KOT/Bar printer to the new printer's IP address. #>\n$existing = Get-Printer -Name '{safeName}' -ErrorAction SilentlyContinue\nif (-not $existing) {{\n    Add-Printer -Name '{safeName}' -DriverName $driver.Name -PortName $port\n}} else {{\n    Set-Printer -Name '{safeName}' -PortName $port\n}}\n\n$verify = Get-Printer -Name '{safeName}' -ErrorAction SilentlyContinue\nif (-not $verify) {{ throw 'Windows printer queue was not created.' }}\nif ($verify.PortName -ne $port) {{ throw ('Windows did not save the detected printer IP {safeIp}.') }}";
       var startInfo=new ProcessStartInfo("powershell.exe","-NoProfile -ExecutionPolicy Bypass -Command "+Quote(script)) {CreateNoWindow=true,UseShellExecute=false,RedirectStandardError=true,RedirectStandardOutput=true};
       using var p=Process.Start(startInfo)??throw new InvalidOperationException("Could not start PowerShell.");
       string err=await p.StandardError.ReadToEndAsync();await p.WaitForExitAsync();

@@ -87,7 +87,7 @@ sealed partial class MainForm : Form
 
     private async Task ShowPrintQueueAsync(InstalledPrinter printer)
     {
-        var f = new Form { Text = printer.Name + " - Print Queue", Width = 760, Height = 460, StartPosition = FormStartPosition.CenterParent, Font = new Font("Segoe UI", 10), Icon = Icon };
+        using var f = new Form { Text = printer.Name + " - Print Queue", Width = 760, Height = 460, StartPosition = FormStartPosition.CenterParent, Font = new Font("Segoe UI", 10), Icon = Icon };
         var list = new ListView { Dock = DockStyle.Fill, View = View.Details, FullRowSelect = true, GridLines = true };
         list.Columns.Add("Job ID", 75); list.Columns.Add("Document", 300); list.Columns.Add("Status", 150); list.Columns.Add("Pages", 80);
         var buttonsHost = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 58, Padding = new Padding(10), FlowDirection = FlowDirection.LeftToRight };
@@ -99,8 +99,8 @@ sealed partial class MainForm : Form
         refresh.Click += async (_,_)=>await Load();
         // The job id must parse as an integer before it is placed in the command, so only numeric
         // ids reach Remove-PrintJob.
-        cancelOne.Click += async (_,_)=>{ if(list.SelectedItems.Count==0)return; string id=list.SelectedItems[0].Text; if(!int.TryParse(id,out int jobId))return; await RunPowerShellAsync($"Remove-PrintJob -PrinterName '{printer.Name.Replace("'", "''")}' -ID {jobId}"); await Load(); };
-        cancelAll.Click += async (_,_)=>{ if(MessageBox.Show("Cancel all print jobs on "+printer.Name+"?","Cancel print jobs",MessageBoxButtons.YesNo,MessageBoxIcon.Question)==DialogResult.Yes){ await RunPowerShellAsync($"Get-PrintJob -PrinterName '{printer.Name.Replace("'", "''")}' -ErrorAction SilentlyContinue | Remove-PrintJob"); await Load(); } };
+        cancelOne.Click += async (_,_)=>{ if(list.SelectedItems.Count==0)return; string id=list.SelectedItems[0].Text; if(!int.TryParse(id,out int jobId))return; try{ await RunPowerShellAsync($"Remove-PrintJob -PrinterName '{printer.Name.Replace("'", "''")}' -ID {jobId}"); }catch(Exception ex){ MessageBox.Show(ex.Message,"Cancel print jobs",MessageBoxButtons.OK,MessageBoxIcon.Warning); } await Load(); };
+        cancelAll.Click += async (_,_)=>{ if(MessageBox.Show("Cancel all print jobs on "+printer.Name+"?","Cancel print jobs",MessageBoxButtons.YesNo,MessageBoxIcon.Question)==DialogResult.Yes){ try{ await RunPowerShellAsync($"Get-PrintJob -PrinterName '{printer.Name.Replace("'", "''")}' -ErrorAction SilentlyContinue | Remove-PrintJob"); }catch(Exception ex){ MessageBox.Show(ex.Message,"Cancel print jobs",MessageBoxButtons.OK,MessageBoxIcon.Warning); } await Load(); } };
         close.Click += (_,_)=>f.Close();
         // The list is filled before the modal dialog opens, so the user sees the jobs at once.
         // ShowDialog blocks until Close is pressed.

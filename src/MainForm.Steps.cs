@@ -56,7 +56,7 @@ partial class MainForm
   detectStatus.Text=selectedMode==SetupMode.Lan?"Ready to search your network.":usb.Items.Count>0?"✓ Printer detected. You can continue.":"Printer not detected. Check the USB cable and power, then return to this screen.";
   detectStatus.ForeColor=usb.Items.Count>0||selectedMode==SetupMode.Lan?Color.FromArgb(35,145,75):Color.FromArgb(190,65,55);
  }
- private async void ShowLanDiscoveryPage()
+ private async void ShowLanDiscoveryPage(bool autoInstall=true)
  {
   var p=Page();p.Controls.Add(Title("Connect your PSF-307 printer via LAN",25));p.Controls.Add(Sub("Connect the printer to your router/network using a LAN cable and switch it ON. We will detect the printer and its IP automatically."));
   var scanBox=new Panel{Width=720,Height=105,BackColor=Color.FromArgb(248,249,251),Margin=new Padding(0,12,0,12)};
@@ -75,7 +75,7 @@ partial class MainForm
   animationTimer.Start();
   // The button stays disabled while the scan runs, so overlapping scans cannot fill the same
   // results panel. It is re-enabled even if the scan throws.
-  rescan.Click+=async(_,_)=>{rescan.Text="Scanning…";rescan.Enabled=false;results.Controls.Clear();try{await RunLanScanAsync();}finally{rescan.Text="Scan Again";rescan.Enabled=true;}};
+  rescan.Click+=async(_,_)=>{rescan.Text="Scanning…";rescan.Enabled=false;try{await RunLanScanAsync();}finally{rescan.Text="Scan Again";rescan.Enabled=true;}};
   // Stops the animation when the page is torn down, so the timer never ticks against a disposed
   // icon label.
   p.Disposed+=(_,_)=>animationTimer.Stop();
@@ -87,7 +87,7 @@ partial class MainForm
    status.ForeColor=Muted;
    // Old cards are disposed before Clear, because Clear alone detaches controls without releasing
    // their handles and fonts.
-   foreach(Control child in results.Controls)child.Dispose();
+   foreach(Control child in results.Controls.Cast<Control>().ToList())child.Dispose();
    results.Controls.Clear();
    await Task.Delay(800);
    icon.Text="🌐  ·· 🖨";
@@ -166,11 +166,12 @@ partial class MainForm
       }
       results.Controls.Add(card);
      }
-     status.Text=(printers.Count==1&&sorted[0].InstalledQueue is null)?"PSF-307 found at "+sorted[0].Ip+".\nInstalling automatically…":"Choose a printer and click Install Printer.";
+     status.Text=(autoInstall&&printers.Count==1&&sorted[0].InstalledQueue is null)?"PSF-307 found at "+sorted[0].Ip+".\nInstalling automatically…":"Choose a printer and click Install Printer.";
      status.ForeColor=Color.FromArgb(35,145,75);
-     // Auto-install happens only for a lone printer without a queue; with several printers the
-     // user picks one. The short delay lets the status text render first.
-     if(printers.Count==1&&sorted[0].InstalledQueue is null)
+     // Auto-install happens only for a lone printer without a queue, and not after an install
+     // failed; with several printers the user picks one. The short delay lets the status text
+     // render first.
+     if(autoInstall&&printers.Count==1&&sorted[0].InstalledQueue is null)
      {
       var ip=sorted[0].Ip??"";
       await Task.Delay(500);
@@ -259,7 +260,7 @@ partial class MainForm
    if(string.IsNullOrWhiteSpace(installedQueue))throw new InvalidOperationException("Windows did not verify the PSF-307 queue on "+targetIp+".");
    Log($"LAN setup verified: {installedQueue} at {targetIp}.");
    ShowSuccess(targetIp,verifiedQueue,true);pendingPrinterPurpose=null;
-  }catch(Exception ex){MessageBox.Show(ex.Message,"LAN setup could not be completed",MessageBoxButtons.OK,MessageBoxIcon.Error);Log("LAN setup error: "+ex.Message);ShowLanDiscoveryPage();}
+  }catch(Exception ex){MessageBox.Show(ex.Message,"LAN setup could not be completed",MessageBoxButtons.OK,MessageBoxIcon.Error);Log("LAN setup error: "+ex.Message);ShowLanDiscoveryPage(false);}
  }
 
  private void ShowWifiPrinterSearchPage()

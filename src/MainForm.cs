@@ -27,10 +27,11 @@ private async Task CheckExistingPrinterOnStartupAsync(){
  // A short delay lets the Shown handler return so the welcome page paints before PowerShell
  // starts.
  await Task.Delay(100);
+ var page=content.Controls.Cast<Control>().FirstOrDefault();
  var printers=await GetInstalledPrintersFastAsync();
- // The form may have been closed while the query ran; with no printers found the welcome page
- // stays.
- if(!IsDisposed&&printers.Count>0)ShowInstalledPrinters(printers);
+ // The form may have been closed, or the user moved on to another page, while the query ran;
+ // with no printers found the welcome page stays.
+ if(!IsDisposed&&printers.Count>0&&content.Controls.Contains(page))ShowInstalledPrinters(printers);
 }
 /// <summary>
 /// Cheap listing for the startup check: one Get-Printer pass, default taken from Win32_Printer by

@@ -66,6 +66,14 @@ public class ManagerTests
         Until(() => Jobs(ui).SequenceEqual(new[] { "Receipt B" }), "Receipt A to leave the list");
         Assert.DoesNotContain("Receipt A", Ps("Get-PrintJob -PrinterName 'PSF-307' | ForEach-Object DocumentName"));
         Assert.Contains("Receipt B", Ps("Get-PrintJob -PrinterName 'PSF-307' | ForEach-Object DocumentName"));
+
+        // A job that left the queue meanwhile: Windows' error is shown and the list is read again.
+        Ps("Get-PrintJob -PrinterName 'PSF-307' | Remove-PrintJob");
+        ui.OnUi(() => List().Items[0].Selected = true);
+        ui.Answer("The specified print job was not found", "OK");
+        ui.Click("Cancel Selected");
+        Until(() => Jobs(ui).Count == 0, "the list to be read again");
+        Assert.Contains(ui.Messages, m => m.Contains("The specified print job was not found"));
     }
 
     [Fact]

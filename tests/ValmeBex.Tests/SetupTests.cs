@@ -63,6 +63,26 @@ public class SetupTests
     }
 
     [Fact]
+    public void ALanInstallThatFailsIsNotStartedAgainByItselfAndTheQueueScriptAddsItsQueue()
+    {
+        World("reset");
+        // A port of the printer's name left on an old address: the new queue can't be verified by the printer's IP.
+        PowerShell("Add-PrinterPort -Name 'IP_192.168.77.20' -PrinterHostAddress '192.168.77.99' -PortNumber 9100");
+        using var ui = Ui.Start(() => new MainForm());
+        ui.Answer("Windows did not verify the PSF-307 queue on 192.168.77.20.", "OK");
+        ui.Click("Start Setup  →");
+        ui.Click("LAN / Ethernet");
+        ui.Click("Next  →");
+        ui.WaitFor("Choose a printer and click Install Printer.", 60);
+        ui.Stays("Choose a printer and click Install Printer.", TimeSpan.FromSeconds(5));
+        Assert.Single(ui.Messages, m => m.Contains("LAN setup could not be completed"));
+
+        // The queue script itself adds the queue on the printer's TCP/IP port.
+        DriverInstaller.CreateTcpPortAndPrinterAsync("192.168.77.30", "KP307 WiFi").GetAwaiter().GetResult();
+        Assert.Equal("IP_192.168.77.30", PowerShell("(Get-Printer -Name 'KP307 WiFi').PortName"));
+    }
+
+    [Fact]
     public void APrinterSavedInTheToolShowsItsCommentOpensTheToolAndIsInstalledForThePurposeChosen()
     {
         World("reset");
@@ -158,6 +178,24 @@ public class SetupTests
         ui.WaitFor("✓ Test receipt printed successfully");
         LogGrows(0);
         Assert.StartsWith("%!PS", Encoding.ASCII.GetString(File.ReadAllBytes(UsbFile), 0, 4));
+    }
+
+    [Fact]
+    public void UsbSetupDoesNotTakeAnOldVendorQueueOnAnotherPortForTheNewPrinter()
+    {
+        World("reset");
+        // Left from an earlier install: the wizard can't add its queue beside it and stays on its page.
+        PowerShell("Add-Printer -Name 'POS80 Printer' -DriverName 'POS80 Printer Driver' -PortName 'USB002'");
+        using var ui = Ui.Start(() => new MainForm());
+        ui.Click("Start Setup  →");
+        ui.Click("USB");
+        ui.Click("Next  →");
+        ui.Click("Install Printer");
+        ui.WaitFor("Setting up your KP307 printer...");
+        ui.Stays("Setting up your KP307 printer...", TimeSpan.FromSeconds(30));
+        Assert.Contains("Continuing USB driver installation...", ui.OnUi(() => LogText()));
+        Assert.Equal("POS80 Printer|USB002", PowerShell("Get-Printer | ForEach-Object { $_.Name + '|' + $_.PortName }"));
+        typeof(DriverInstaller).GetMethod("TryClosePos80Windows", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, null);
     }
 
     static void World(string args) => Ui.Run(Path.Combine(Environment.GetEnvironmentVariable("KP307_ROOT")!, "stubs/world"), args);
