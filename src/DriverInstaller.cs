@@ -87,7 +87,7 @@ namespace ValmeBex {
       var until=DateTime.UtcNow.AddMinutes(4);
       var before=await GetUsbPrinterQueuesAsync();
       log?.Invoke("USB queues before install: "+string.Join(", ",before.Select(q => q.Name+"@"+q.Port)));
-      bool combinedFinalSelected=false,usbSelected=false,combinedFinalContinued=false,vendorReported=false;
+      bool usbSearchClicked=false,usbSelected=false,portPageContinued=false,vendorReported=false;
       DateTime lastNext=DateTime.MinValue;
       string? expectedUsbPort=null;
       UsbQueue? lastInstalled=null;
@@ -124,11 +124,11 @@ namespace ValmeBex {
             BringToFront(h); controls=GetDescendants(h);
 
             if(controls.Any(c=>c.Text.Contains("Usb Port",StringComparison.OrdinalIgnoreCase)||c.Text.Contains("SEARCH USB",StringComparison.OrdinalIgnoreCase)||c.Text.Contains("choose a USB port",StringComparison.OrdinalIgnoreCase))) {
-              if(!combinedFinalSelected){
+              if(!usbSearchClicked){
                 var search=controls.FirstOrDefault(c=>c.Text.Contains("SEARCH USB",StringComparison.OrdinalIgnoreCase));
                 // SEARCH USB is pressed only once. The control list is re-read after the pause
                 // because the search changes the page.
-                if(search.Handle!=0){PostMessage(search.Handle,BM_CLICK,0,0); combinedFinalSelected=true; log?.Invoke("Searching the connected USB printer port..."); await Task.Delay(1200); controls=GetDescendants(h);}
+                if(search.Handle!=0){PostMessage(search.Handle,BM_CLICK,0,0); usbSearchClicked=true; log?.Invoke("Searching the connected USB printer port..."); await Task.Delay(1200); controls=GetDescendants(h);}
               }
               string? detectedUsbPort=null;
               foreach(var c in controls){
@@ -148,12 +148,12 @@ namespace ValmeBex {
               }
               // Next is pressed the first time and then repeated at most every 2 seconds while
               // this page stays up.
-              if(!combinedFinalContinued || (DateTime.UtcNow-lastNext).TotalSeconds>=2){
+              if(!portPageContinued || (DateTime.UtcNow-lastNext).TotalSeconds>=2){
                 controls=GetDescendants(h);
                 var proceed=FindNextButton(controls);
                 if(proceed.Handle!=0)SendMessage(proceed.Handle,BM_CLICK,0,0);else ClickRelativeBottomRight(h,110,55);
                 await Task.Delay(250);
-                combinedFinalContinued=true;lastNext=DateTime.UtcNow; log?.Invoke("Continuing USB driver installation...");
+                portPageContinued=true;lastNext=DateTime.UtcNow; log?.Invoke("Continuing USB driver installation...");
               }
               // The page is hidden after acting so it stays out of the user's way while polling
               // continues.
@@ -176,7 +176,7 @@ namespace ValmeBex {
         }
         // Spooler polling starts only after Next has been clicked on the port page, and is
         // throttled to once every 900 ms because each check starts PowerShell.
-        if(combinedFinalContinued&&(DateTime.UtcNow-lastVerification).TotalMilliseconds>=900){
+        if(portPageContinued&&(DateTime.UtcNow-lastVerification).TotalMilliseconds>=900){
           lastVerification=DateTime.UtcNow;
           var queues=await GetUsbPrinterQueuesAsync();
           UsbQueue? observed=null;
@@ -355,8 +355,8 @@ namespace ValmeBex {
     }
     private static async Task<string> GetValidPos80QueueOnPortAsync(string comPort) {
       // Single quotes are doubled because the values go inside single-quoted PowerShell strings.
-      string port=comPort.Replace("'","''"), keepPort=ToWindowsSerialPortName(comPort).Replace("'","''");
-      string script=$"$q=Get-Printer -ErrorAction SilentlyContinue | Where-Object {{ ($_.PortName -eq '{port}' -or $_.PortName -eq '{keepPort}') -and $_.DriverName -match 'POS80ENG|POS.?80' }} | Select-Object -First 1; if($q){{[Console]::Out.Write($q.Name)}}";
+      string port=comPort.Replace("'","''"), spoolerPort=ToWindowsSerialPortName(comPort).Replace("'","''");
+      string script=$"$q=Get-Printer -ErrorAction SilentlyContinue | Where-Object {{ ($_.PortName -eq '{port}' -or $_.PortName -eq '{spoolerPort}') -and $_.DriverName -match 'POS80ENG|POS.?80' }} | Select-Object -First 1; if($q){{[Console]::Out.Write($q.Name)}}";
       var psi=new ProcessStartInfo("powershell.exe","-NoProfile -NonInteractive -ExecutionPolicy Bypass -Command "+Quote(script)){CreateNoWindow=true,UseShellExecute=false,RedirectStandardOutput=true};
       // An empty string means no matching queue or a failed script.
       using var p=Process.Start(psi); if(p is null)return ""; string n=(await p.StandardOutput.ReadToEndAsync()).Trim();await p.WaitForExitAsync(); return p.ExitCode==0?n:"";
@@ -388,8 +388,8 @@ namespace ValmeBex {
       return o.Split(new[]{'\r','\n'},StringSplitOptions.RemoveEmptyEntries).Select(x=>x.Trim()).ToList();
     }
     private static async Task<List<string>> GetPrinterNamesOnPortAsync(string port) {
-      string p=port.Replace("'","''"); string keep=ToWindowsSerialPortName(port).Replace("'","''");
-      string script=$"Get-Printer -ErrorAction SilentlyContinue | Where-Object {{$_.PortName -eq '{p}' -or $_.PortName -eq '{keep}'}} | ForEach-Object {{[Console]::Out.WriteLine($_.Name)}}";
+      string p=port.Replace("'","''"); string spoolerPort=ToWindowsSerialPortName(port).Replace("'","''");
+      string script=$"Get-Printer -ErrorAction SilentlyContinue | Where-Object {{$_.PortName -eq '{p}' -or $_.PortName -eq '{spoolerPort}'}} | ForEach-Object {{[Console]::Out.WriteLine($_.Name)}}";
       var psi=new ProcessStartInfo("powershell.exe","-NoProfile -NonInteractive -ExecutionPolicy Bypass -Command "+Quote(script)){CreateNoWindow=true,UseShellExecute=false,RedirectStandardOutput=true};
       using var proc=Process.Start(psi); if(proc is null)return [];
       string o=await proc.StandardOutput.ReadToEndAsync(); await proc.WaitForExitAsync();
@@ -417,7 +417,7 @@ namespace ValmeBex {
     }
     private static async Task AutoSerialInstallerAsync(string comPort,Action<string>? log) {
       var until=DateTime.UtcNow.AddMinutes(3);
-      bool serialSelected=false,combinedFinalSelected=false;
+      bool serialSelected=false,comPortSelected=false;
       DateTime lastNext=DateTime.MinValue;
       while(DateTime.UtcNow<until) {
         foreach(var h in GetAllTopLevelWindows()) {
@@ -462,8 +462,8 @@ namespace ValmeBex {
               if(SelectComboText(c.Handle,comPort)){combo=c.Handle;break;}
             }
             if(combo!=IntPtr.Zero) {
-              if(!combinedFinalSelected){
-                combinedFinalSelected=true;
+              if(!comPortSelected){
+                comPortSelected=true;
                 log?.Invoke($"Selected Bluetooth port {comPort} in POS80 driver installer.");
                 await Task.Delay(250);
               }
@@ -496,7 +496,7 @@ namespace ValmeBex {
     private static string? GetComboSelectedText(nint combo) {
       // Falls back to the window text when nothing is selected, the item length is outside 0–128,
       // or the call throws.
-      try{int selected=(int)SendMessage(combo,CB_GETCURSEL,0,0);if(selected<0)return GetText(combo);int len=(int)SendMessage(combo,CB_GETLBTEXTLEN,(nint)selected,0);if(len<0||len>128)return GetText(combo);var b=new System.Text.StringBuilder(len+2);SendMessage(combo,CB_GETLBTEXT,(nint)selected,b);return b.ToString().Trim();}catch{return GetText(combo);}
+      try{int selected=(int)SendMessage(combo,CB_GETCURSEL,0,0);if(selected<0)return GetText(combo);int len=(int)SendMessage(combo,CB_GETLBTEXTLEN,selected,0);if(len<0||len>128)return GetText(combo);var b=new System.Text.StringBuilder(len+2);SendMessage(combo,CB_GETLBTEXT,selected,b);return b.ToString().Trim();}catch{return GetText(combo);}
     }
     /// <summary>
     /// Accepts "USB" followed by digits, with surrounding spaces ignored after the prefix. "USB001"
@@ -622,10 +622,9 @@ namespace ValmeBex {
           // Alternate path: if the installer exposes a single IP EDIT, use it.
           if(txt.Count==1) {
             var only=txt[0];
-            string currentText=only.Text;
             // The single box is used only if it already holds an IPv4 address, marking it as the
             // address field.
-            if(LooksLikeIp(currentText)) {
+            if(LooksLikeIp(only.Text)) {
               SendMessage(only.Handle,WM_SETTEXT,0,ip);
               await Task.Delay(250);
               string readback=GetText(only.Handle);
@@ -693,7 +692,7 @@ namespace ValmeBex {
     /// Any text containing "Next" qualifies unless it also contains "Previous"; the first match in
     /// enumeration order is returned.
     /// </summary>
-    private static DriverInstaller.WinControl FindNextButton(List<WinControl> controls)=>controls.FirstOrDefault(c=>(c.Text.Equals("Next",StringComparison.OrdinalIgnoreCase)||c.Text.Equals("Next >",StringComparison.OrdinalIgnoreCase)||c.Text.Contains("Next",StringComparison.OrdinalIgnoreCase))&&!c.Text.Contains("Previous",StringComparison.OrdinalIgnoreCase));
+    private static WinControl FindNextButton(List<WinControl> controls)=>controls.FirstOrDefault(c=>(c.Text.Equals("Next",StringComparison.OrdinalIgnoreCase)||c.Text.Equals("Next >",StringComparison.OrdinalIgnoreCase)||c.Text.Contains("Next",StringComparison.OrdinalIgnoreCase))&&!c.Text.Contains("Previous",StringComparison.OrdinalIgnoreCase));
     private static bool LooksLikeIp(string s)=>IPAddress.TryParse(s.Trim(),out var a)&&a.AddressFamily==AddressFamily.InterNetwork;
     /// <summary>
     /// 9 restores a minimized or hidden window before it is made foreground. The short sleep lets
