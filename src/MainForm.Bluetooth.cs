@@ -295,14 +295,14 @@ internal sealed partial class MainForm : Form
         var wanted = string.IsNullOrWhiteSpace(purpose) ? "KP-307" : "KP-307 " + purpose;
         // Every value put into the script sits in single quotes, and PowerShell escapes a single
         // quote by doubling it, so O'Brien becomes O''Brien.
-        var safe = sourceQueue.Replace("'", "''");
+        var sourceSafe = sourceQueue.Replace("'", "''");
         var spoolerPort = comPort.StartsWith("COM", StringComparison.OrdinalIgnoreCase) && !comPort.EndsWith(":", StringComparison.Ordinal)
             ? comPort + ":" : comPort;
         var portSafe = spoolerPort.Replace("'", "''");
         var wantedSafe = wanted.Replace("'", "''");
         // If the queue the installer reported is missing, the script falls back to the
         // highest-sorted "POS80 Printer…" queue that has a POS80 driver.
-        var cmd = $@"$src=Get-Printer -Name '{safe}' -ErrorAction SilentlyContinue;
+        var cmd = $@"$src=Get-Printer -Name '{sourceSafe}' -ErrorAction SilentlyContinue;
 if(-not $src){{$src=Get-Printer -ErrorAction SilentlyContinue | Where-Object {{$_.DriverName -match 'POS80ENG|POS.?80' -and $_.Name -match '^POS.?80 Printer'}} | Sort-Object Name -Descending | Select-Object -First 1}}
 if(-not $src){{throw 'POS80 Bluetooth printer queue was not found.'}}
 if($src.DriverName -notmatch 'POS80ENG|POS.?80'){{throw 'Bluetooth queue does not have the required POS80 printer driver.'}}
@@ -378,12 +378,11 @@ if($existing.Count -eq 0){{try {{(Get-CimInstance Win32_Printer | Where-Object {
         await EnsureDesktopShortcutAsync();
         var p=Page(); p.Controls.Add(new Label{Text="✓",AutoSize=true,Font=new("Segoe UI",54,FontStyle.Bold),ForeColor=Color.FromArgb(35,160,82),Margin=new(0,20,0,0)});
 
-        var displayName=finalName;
-        p.Controls.Add(Title(displayName + " is ready!",28)); p.Controls.Add(Sub(target==null ? displayName + " has been installed successfully." : displayName + " has been installed successfully on your network.\nPrinter IP: "+target));
+        p.Controls.Add(Title(finalName + " is ready!",28)); p.Controls.Add(Sub(target==null ? finalName + " has been installed successfully." : finalName + " has been installed successfully on your network.\nPrinter IP: "+target));
         var testStatus=new Label{Text="Printing a test receipt automatically…",AutoSize=true,ForeColor=Muted,Font=new("Segoe UI Semibold",10.5f),Margin=new(0,8,0,10)};
         p.Controls.Add(testStatus);
         var actions=new FlowLayoutPanel{AutoSize=true,FlowDirection=FlowDirection.LeftToRight,WrapContents=false,Margin=new(0,6,0,0)};
-        var test=LightButton("Print Again",190); test.Enabled=false; test.Click+=(_,_)=>PrintTestReceipt(target,true,displayName);
+        var test=LightButton("Print Again",190); test.Enabled=false; test.Click+=(_,_)=>PrintTestReceipt(target,true,finalName);
         var b=OrangeButton("Finish",170); b.Margin=new(12,0,0,0); b.Click+=(_,_)=>Close();
         actions.Controls.Add(test); actions.Controls.Add(b); p.Controls.Add(actions);
         var another=LightButton("Add Another Printer",220); another.Margin=new(0,12,0,0); another.Click+=(_,_)=>
@@ -397,7 +396,7 @@ if($existing.Count -eq 0){{try {{(Get-CimInstance Win32_Printer | Where-Object {
         await Task.Delay(100);
         // A given preprinted value wins; otherwise the test prints only when autoPrint is set, and
         // with autoPrint false success counts as true.
-        var success=preprinted ?? (!autoPrint || PrintTestReceipt(target,false,displayName));
+        var success=preprinted ?? (!autoPrint || PrintTestReceipt(target,false,finalName));
         if(!testStatus.IsDisposed)
         {
             testStatus.Text=(preprinted!=null||autoPrint)

@@ -44,7 +44,7 @@ internal sealed partial class MainForm : Form
                         found.Add((foundIp, name ?? "", mac ?? ""));
                 }
 
-                LogSafe("Found: " + name + " - " + foundIp);
+                Log("Found: " + name + " - " + foundIp);
             });
 
             await Task.Run(() =>
@@ -122,10 +122,7 @@ internal sealed partial class MainForm : Form
         Log("Installing printer driver...");
         string mode = selectedMode is SetupMode.Wifi or SetupMode.UsbWifi ? "WiFi" : "LAN";
 
-        if (selectedMode == SetupMode.UsbWifi)
-            await DriverInstaller.RunBundledInstallerAsync(mode, target, Log, true);
-        else
-            await DriverInstaller.RunBundledInstallerAsync(mode, target, Log, false);
+        await DriverInstaller.RunBundledInstallerAsync(mode, target, Log, selectedMode == SetupMode.UsbWifi);
 
         Log("Creating Windows printer port...");
         // A unique temporary queue name avoids clashing with existing queues; the queue is renamed
@@ -157,8 +154,6 @@ internal sealed partial class MainForm : Form
         }
         log.AppendText($"[{DateTime.Now:HH:mm:ss}] {text}{Environment.NewLine}");
     }
-
-    private void LogSafe(string text) => Log(text);
 
     private static readonly IntPtr INVALID_HANDLE_VALUE = new IntPtr(-1);
 

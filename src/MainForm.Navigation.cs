@@ -27,9 +27,7 @@ namespace ValmeBex
                 return;
             }
 
-            bool hasInternet = await NetworkHelper.HasInternetAccessAsync();
-
-            if (!hasInternet)
+            if (!await NetworkHelper.HasInternetAccessAsync())
             {
                 MessageBox.Show("This computer is not connected to the Internet.\n\nConnect the PC to your Internet router using Wi-Fi or LAN / Ethernet, then click Try Again.", "Connect to Internet", MessageBoxButtons.OK, MessageBoxIcon.Information);
                 return;
@@ -66,9 +64,7 @@ namespace ValmeBex
         {
             if (!string.IsNullOrWhiteSpace(pendingPrinterPurpose))
             {
-                var installedPrinters = await GetInstalledPrintersAsync();
-
-                ShowInstalledPrinters(installedPrinters);
+                ShowInstalledPrinters(await GetInstalledPrintersAsync());
             }
             else
             {

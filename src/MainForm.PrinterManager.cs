@@ -201,7 +201,6 @@ elseif ($expectedPort -match '^COM[0-9]+:?$') {{ if (-not (Get-PrinterPort -Name
     private static string CleanPowerShellError(string text)
     {
         if (string.IsNullOrWhiteSpace(text)) return "Windows printer operation failed.";
-        int idx=text.LastIndexOf("<S S=\"Error\">",StringComparison.OrdinalIgnoreCase);
         // A CLIXML or "<Objs Version=" payload is PowerShell's serialized error stream rather than
         // readable text. It is replaced with a fixed message, and the "still using" text thrown by
         // the uninstall script maps to the close-the-window advice.

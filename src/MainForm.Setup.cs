@@ -86,7 +86,7 @@ internal sealed partial class MainForm : Form
     }
 
     /// <summary>Returns the expected USB queue only if Windows still has it on the expected USB port.
-    /// <see cref="GetVerifiedUsbPrinterName"/></summary>
+    /// </summary>
     private string? GetVerifiedUsbPrinterName(string expectedName, string? expectedPort)
     {
         try
@@ -120,7 +120,7 @@ internal sealed partial class MainForm : Form
     }
 
     /// <summary>Returns the installed Windows queue without reusing a cached name.
-    /// <see cref="GetCurrentInstalledPrinterName"/></summary>
+    /// </summary>
     private string? GetCurrentInstalledPrinterName()
     {
         try
@@ -326,7 +326,7 @@ internal sealed partial class MainForm : Form
     }
 
     /// <summary>Joins this PC to a printer that is already networked.
-    /// <see cref="InstallExistingNetworkPrinterOnThisPcAsync"/></summary>
+    /// </summary>
     private async Task InstallExistingNetworkPrinterOnThisPcAsync(string targetIp)
     {
         ShowProgress("Installing your existing KP307 on this computer…", "Detecting printer and installing driver…");
@@ -408,7 +408,7 @@ internal sealed partial class MainForm : Form
 
     /// <summary>Matches a discovered printer whose MAC ends with the last hex digits
     /// found in the access point name; returns a printer only if exactly one matches.
-    /// <see cref="MatchPrinterByApHint"/></summary>
+    /// </summary>
     private static (string Ip, string Name, string Mac)? MatchPrinterByApHint(List<(string Ip, string Name, string Mac)> printers, string apName)
     {
         if (string.IsNullOrWhiteSpace(apName)) return null;
@@ -436,7 +436,7 @@ internal sealed partial class MainForm : Form
     }
 
     /// <summary>Captures other printers already on the LAN before this setup starts.
-    /// <see cref="CaptureNetworkBaselineAsync"/></summary>
+    /// </summary>
     private async Task CaptureNetworkBaselineAsync()
     {
         // Cleared first, so a failed search leaves an empty baseline instead of an old one.

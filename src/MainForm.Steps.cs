@@ -100,9 +100,9 @@ partial class MainForm
      status.Text="Retrying discovery on the printer network…";
      // Second attempt: sends discovery to the directed broadcast of the primary gateway's subnet.
      // It is skipped when the gateway is missing or not an IP.
-     var sameSubnet=IPAddress.TryParse(NetworkHelper.GetPrimaryGateway(),out var gatewayForBroadcast)
+     var subnetBroadcast=IPAddress.TryParse(NetworkHelper.GetPrimaryGateway(),out var gatewayForBroadcast)
       ?NetworkHelper.GetDirectedBroadcastAddress(gatewayForBroadcast):null;
-     if(sameSubnet is not null)printers=await FindLanPrintersAsync([sameSubnet]);
+     if(subnetBroadcast is not null)printers=await FindLanPrintersAsync([subnetBroadcast]);
     }
     if(printers.Count==0)
     {
@@ -173,9 +173,8 @@ partial class MainForm
      // render first.
      if(autoInstall&&printers.Count==1&&sorted[0].InstalledQueue is null)
      {
-      var ip=sorted[0].Ip??"";
       await Task.Delay(500);
-      if(ip is not null)await SetupLanPrinterAsync(ip);
+      await SetupLanPrinterAsync(sorted[0].Ip);
      }
     }
    }
@@ -253,13 +252,13 @@ partial class MainForm
    // rename. For example "ValmeBex 3f9a1c07".
    var tempQueue="ValmeBex "+Guid.NewGuid().ToString("N")[..8];
    await DriverInstaller.CreateTcpPortAndPrinterAsync(targetIp,tempQueue);
-   var verifiedQueue=await RenameNewPrinterAsync(targetIp,tempQueue);
+   var printerName=await RenameNewPrinterAsync(targetIp,tempQueue);
    // Setup counts as successful only if the queue can be found again by IP afterwards. Otherwise
    // it throws and the user is returned to the discovery page.
-   var installedQueue=GetInstalledNetworkQueueForIp(targetIp);
-   if(string.IsNullOrWhiteSpace(installedQueue))throw new InvalidOperationException("Windows did not verify the PSF-307 queue on "+targetIp+".");
-   Log($"LAN setup verified: {installedQueue} at {targetIp}.");
-   ShowSuccess(targetIp,verifiedQueue,true);pendingPrinterPurpose=null;
+   var verifiedQueue=GetInstalledNetworkQueueForIp(targetIp);
+   if(string.IsNullOrWhiteSpace(verifiedQueue))throw new InvalidOperationException("Windows did not verify the PSF-307 queue on "+targetIp+".");
+   Log($"LAN setup verified: {verifiedQueue} at {targetIp}.");
+   ShowSuccess(targetIp,printerName,true);pendingPrinterPurpose=null;
   }catch(Exception ex){MessageBox.Show(ex.Message,"LAN setup could not be completed",MessageBoxButtons.OK,MessageBoxIcon.Error);Log("LAN setup error: "+ex.Message);ShowLanDiscoveryPage(false);}
  }
 
@@ -343,10 +342,9 @@ partial class MainForm
      var cancel=new Button{Text="Cancel",Left=238,Top=105,Width=125,Height=38,DialogResult=DialogResult.Cancel};
      ok.Click+=(_,_)=>
      {
-      string selectedDisplay=cb.Text;
       // Maps the shown text back to the SSID, because the combo items carry status decoration
       // after the name.
-      if(!displayToSsid.TryGetValue(selectedDisplay,out var selectedSsid))return;
+      if(!displayToSsid.TryGetValue(cb.Text,out var selectedSsid))return;
       // Ready printers keep the dialog open, so only a pending printer can close it with OK.
       if(wifiSetupStatus.TryGetValue(selectedSsid,out var selectedStatus)&&selectedStatus.Ready)
       {

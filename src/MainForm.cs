@@ -19,7 +19,7 @@ Button LightButton(string text,int width=140)=>new(){Text=text,Width=width,Heigh
 /// on the new one.
 /// </summary>
 void StopUsbWatch(){usbWatchTimer?.Stop();usbWatchTimer?.Dispose();usbWatchTimer=null;usbAnimationTimer?.Stop();usbAnimationTimer?.Dispose();usbAnimationTimer=null;}
-FlowLayoutPanel Page(){StopUsbWatch();content.Controls.Clear();var p=new FlowLayoutPanel{Dock=DockStyle.Fill,FlowDirection=FlowDirection.TopDown,WrapContents=false,AutoScroll=true,Padding=new Padding(62,38,62,30),BackColor=Color.White};return p;}
+FlowLayoutPanel Page(){StopUsbWatch();content.Controls.Clear();return new FlowLayoutPanel{Dock=DockStyle.Fill,FlowDirection=FlowDirection.TopDown,WrapContents=false,AutoScroll=true,Padding=new Padding(62,38,62,30),BackColor=Color.White};}
 void ShowWelcome(){var page=Page();page.Controls.Add(new PictureBox{Width=150,Height=150,SizeMode=PictureBoxSizeMode.Zoom,Image=LoadLogo(),Margin=new Padding(0,15,0,15)});page.Controls.Add(Title("Welcome to KP307 Easy Setup",28));page.Controls.Add(Sub("Set up your printer in a few simple steps. We will guide you through the complete installation."));var start=OrangeButton("Start Setup  →",210);start.Click+=(_,_)=>ShowConnectionChoice();page.Controls.Add(start);page.Controls.Add(new Label{Text="Keep your printer switched ON before you begin.",AutoSize=true,ForeColor=Muted,Margin=new Padding(0,22,0,0)});content.Controls.Add(page);}
 
 // Show the printer manager right away when printers are already installed.
@@ -216,7 +216,7 @@ void ShowInstalledPrinters(List<InstalledPrinter> printers){
    var set=LightButton("Set Default",115);set.Size=new Size(115,34);set.Location=new Point(478,88);
    // After changing the default, the list is fetched again so the "Default" badge and this button
    // move to the new default.
-   set.Click+=async(_,_)=>{await SetDefaultPrinterAsync(printer.Name);var refreshed=await GetInstalledPrintersAsync();ShowInstalledPrinters(refreshed);};
+   set.Click+=async(_,_)=>{await SetDefaultPrinterAsync(printer.Name);ShowInstalledPrinters(await GetInstalledPrintersAsync());};
    card.Controls.Add(set);
   }
   var darknessLabel=new Label{Text="Print Darkness",AutoSize=false,Width=125,Height=30,
